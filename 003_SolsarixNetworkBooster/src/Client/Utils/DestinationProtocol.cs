@@ -1,0 +1,10 @@
+namespace Solsarix.Network.Booster.Client.Utils;
+
+/// <summary>
+/// Transport protocol of a destination.
+/// </summary>
+public enum DestinationProtocol
+{
+    TCP,
+    UDP
+}
