@@ -23,6 +23,7 @@ public static class WskNativeHostProtocol
         Free = 0x02,
         SetProxyRules = 0x20,
         SetBypassPid = 0x21,
+        EnableFakeIcmp = 0x22,
         TcpPostSend = 0x30,
         TcpPostReceive = 0x31,
         TcpClose = 0x32,

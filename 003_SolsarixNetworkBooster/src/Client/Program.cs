@@ -32,7 +32,7 @@ namespace Solsarix.Network.Booster.Client
         internal static string LogsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), LaunchSettings.Title + " Logs");
         internal static IServiceProvider? Services;
 
-        static IServiceCollection BuildServices()
+        internal static IServiceCollection BuildServices()
         {
             var collection = new ServiceCollection();
             collection.AddGeoIpProvider();

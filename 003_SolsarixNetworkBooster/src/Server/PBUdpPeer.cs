@@ -23,7 +23,9 @@ public class PBUdpPeer : RelayInfo, IDisposable
         };
     }
 
+    [Newtonsoft.Json.JsonIgnore]
     public PomeUdpClient Client { get; init; }
+    [Newtonsoft.Json.JsonIgnore]
     public PomeUdpClient Server { get; init; }
     private StatManager sm;
     private string processName;

@@ -39,14 +39,14 @@ public static class BinarySerializer
     /// Read ProcessId from proxy request header buffer.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static uint ReadProcessId(ReadOnlySpan<byte> buffer)
+    public static uint ReadProcessId(this ReadOnlySpan<byte> buffer)
         => BinaryPrimitives.ReadUInt32BigEndian(buffer);
 
     /// <summary>
     /// Read IsIPv6 flag from proxy request header buffer.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool ReadIsIPv6(ReadOnlySpan<byte> buffer)
+    public static bool ReadIsIPv6(this ReadOnlySpan<byte> buffer)
         => buffer[4] == 1;
 
     /// <summary>
@@ -60,28 +60,28 @@ public static class BinarySerializer
     /// Read destination IPv4 from proxy request header buffer.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static IPv4 ReadDestIPv4(ReadOnlySpan<byte> buffer)
+    public static IPv4 ReadDestIPv4(this ReadOnlySpan<byte> buffer)
         => new(buffer.Slice(ProxyRequestHeaderBaseSize, 4));
 
     /// <summary>
     /// Read destination IPv6 from proxy request header buffer.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static IPv6 ReadDestIPv6(ReadOnlySpan<byte> buffer)
+    public static IPv6 ReadDestIPv6(this ReadOnlySpan<byte> buffer)
         => new(buffer.Slice(ProxyRequestHeaderBaseSize, 16));
 
     /// <summary>
     /// Read destination port from proxy request header buffer (IPv4 layout).
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static ushort ReadDestPortIPv4(ReadOnlySpan<byte> buffer)
+    public static ushort ReadDestPortIPv4(this ReadOnlySpan<byte> buffer)
         => BinaryPrimitives.ReadUInt16BigEndian(buffer[(ProxyRequestHeaderBaseSize + 4)..]);
 
     /// <summary>
     /// Read destination port from proxy request header buffer (IPv6 layout).
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static ushort ReadDestPortIPv6(ReadOnlySpan<byte> buffer)
+    public static ushort ReadDestPortIPv6(this ReadOnlySpan<byte> buffer)
         => BinaryPrimitives.ReadUInt16BigEndian(buffer[(ProxyRequestHeaderBaseSize + 16)..]);
 
     /// <summary>
@@ -103,7 +103,7 @@ public static class BinarySerializer
     /// Write proxy response IPv4 header to buffer.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void WriteProxyResponseIPv4(Span<byte> buffer, IPAddress fromIP, ushort fromPort)
+    public static void WriteProxyResponseIPv4(this Span<byte> buffer, IPAddress fromIP, ushort fromPort)
     {
         // The TryWriteBytes result is ignored, so fromIP must already be IPv4 and the buffer at
         // least 4 bytes; if the write fails, the old address bytes stay in place while the port is
@@ -116,7 +116,7 @@ public static class BinarySerializer
     /// Write proxy response IPv6 header to buffer.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void WriteProxyResponseIPv6(Span<byte> buffer, IPAddress fromIP, ushort fromPort)
+    public static void WriteProxyResponseIPv6(this Span<byte> buffer, IPAddress fromIP, ushort fromPort)
     {
         // Same rule as the IPv4 writer: fromIP must be a 16-byte address.
         _ = fromIP.TryWriteBytes(buffer, out _);
@@ -157,7 +157,7 @@ public static class BinarySerializer
     /// Write boost packet header to buffer.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void WriteBoostHeader(Span<byte> buffer, ushort channelId, bool isIPv6, uint token)
+    public static void WriteBoostHeader(this Span<byte> buffer, ushort channelId, bool isIPv6, uint token)
     {
         BinaryPrimitives.WriteUInt16BigEndian(buffer, channelId);
         // Readers test for exactly 1, so any other value means IPv4.

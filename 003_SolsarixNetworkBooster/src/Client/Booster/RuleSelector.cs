@@ -75,12 +75,12 @@ namespace Solsarix.Network.Booster.Client.Booster
 
             var routes = isTcp ? rule.TcpRoutes : rule.UdpRoutes;
 
-            // All() is true for an empty route table, and the global branch then throws on
-            // FirstOrDefault(...).Value. This is also the case where no port range matches.
+            // All() is true for an empty route table too. When no port range holds the port, the
+            // flow passes through, as it does in the country branch.
             if (routes.All(x => x.Value.Count == 1 && x.Value.First().Key == "*"))
             {
                 // Global route
-                var ruleValue = routes.FirstOrDefault(x => PortRange.FromString(x.Key).From <= dest.Port && PortRange.FromString(x.Key).To >= dest.Port).Value.First().Value;
+                var ruleValue = routes.FirstOrDefault(x => PortRange.FromString(x.Key).From <= dest.Port && PortRange.FromString(x.Key).To >= dest.Port).Value?.First().Value ?? "bypass";
                 // Relay values take the form "ip:port|channel"; the literal "bypass" means send
                 // directly.
                 return new RuleSelectResult { Conclusion = ruleValue == "bypass" ? RuleSelectConclusionType.Passthrough : RuleSelectConclusionType.UseRelay, RuleKey = "*", RealDestinationCountryCode = ruleValue == "bypass" ? "bypass" : "*", RelayEndPoint = ruleValue == "bypass" ? null : IPEndPoint.Parse(ruleValue.Split('|')[0]), RelayChannel = ruleValue == "bypass" ? (ushort)0 : ushort.Parse(ruleValue.Split('|')[1]), ProcessName = processName };

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
-using Solsarix.Network.Booster.Client.GUI;
 using Solsarix.Network.Booster.Client.Utils;
 using Solsarix.Network.Booster.Shared;
 using Solsarix.Network.Booster.Client;

@@ -1,5 +1,3 @@
-using DarkNet;
-using Solsarix.Network.Booster.Client.Filters;
 using Solsarix.Network.Booster.Shared;
 using System;
 using System.Buffers;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using DarkNet;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 

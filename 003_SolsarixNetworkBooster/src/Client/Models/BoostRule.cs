@@ -21,7 +21,7 @@ public static class BoostRuleExtensions
     /// Order: "bypass" country, then the first port range holding the port, a CIDR key holding
     /// dest, the country code, "*"; otherwise bypass. (null, null) means no usable port entry.
     /// </summary>
-    public static (string cidr, string route) GetRoute(this Dictionary<string, Dictionary<string, string>> self,
+    public static (string Code, string Relay) GetRoute(this Dictionary<string, Dictionary<string, string>> self,
         int port,
         string country,
         IPAddress dest)
