@@ -141,9 +141,9 @@ namespace Solsarix.Network.Booster.WSK.Managed
             ReadOnlySpan<byte> localAddress
         )
         {
-            // The process id arrives as uint and is cast to int; values above int.MaxValue come
-            // out negative.
-            UdpClosedEvent?.Invoke((int)processId);
+            // Subscribers key their tunnels by the socket's local port, which the local address
+            // (a SOCKADDR, port in network order at offset 2) carries.
+            UdpClosedEvent?.Invoke(System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(localAddress[2..]));
         }
 
         public void OnUdpReceive(
