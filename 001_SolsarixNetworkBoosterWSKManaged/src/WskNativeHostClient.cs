@@ -456,13 +456,13 @@ public sealed class WskNativeHostClient : IDisposable
         switch (type)
         {
             case WskNativeHostProtocol.EventType.TcpConnectRequest:
-                _eventHandler?.OnTcpConnectRequest(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
+                _eventHandler?.OnTcpConnectRequest(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
                 break;
             case WskNativeHostProtocol.EventType.TcpConnected:
-                _eventHandler?.OnTcpConnected(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
+                _eventHandler?.OnTcpConnected(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
                 break;
             case WskNativeHostProtocol.EventType.TcpClosed:
-                _eventHandler?.OnTcpClosed(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
+                _eventHandler?.OnTcpClosed(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
                 break;
         }
     }
@@ -547,9 +547,9 @@ public sealed class WskNativeHostClient : IDisposable
         var options = payload.Slice(44 + dataLen, optLen);
 
         if (type == WskNativeHostProtocol.EventType.UdpReceive)
-            _eventHandler?.OnUdpReceive(id, remoteAddr, data, options);
+            _eventHandler?.OnUdpReceive(id, remoteAddr, options, data);
         else
-            _eventHandler?.OnUdpSend(id, remoteAddr, data, options);
+            _eventHandler?.OnUdpSend(id, remoteAddr, options, data);
     }
 
     private bool _disposed;
