@@ -193,6 +193,8 @@ public class NativeHostTests
 
         CliHelper.StopBoost();
         Assert.Equal(["install", "remove-proxy"], File.ReadAllLines(cli + ".log"));
+        for (var i = 0; i < 100 && Process.GetProcessesByName(Path.GetFileName(cli)).Length > 0; i++)
+            await Task.Delay(50);
         Assert.Empty(Process.GetProcessesByName(Path.GetFileName(cli)));
 
         var inst = InstallStub("pomeloinst64.exe");
