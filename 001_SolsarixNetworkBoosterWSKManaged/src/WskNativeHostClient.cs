@@ -456,13 +456,13 @@ public sealed class WskNativeHostClient : IDisposable
         switch (type)
         {
             case WskNativeHostProtocol.EventType.TcpConnectRequest:
-                _eventHandler?.OnTcpConnectRequest(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
+                _eventHandler?.OnTcpConnectRequest(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
                 break;
             case WskNativeHostProtocol.EventType.TcpConnected:
-                _eventHandler?.OnTcpConnected(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
+                _eventHandler?.OnTcpConnected(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
                 break;
             case WskNativeHostProtocol.EventType.TcpClosed:
-                _eventHandler?.OnTcpClosed(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
+                _eventHandler?.OnTcpClosed(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
                 break;
         }
     }
@@ -562,7 +562,6 @@ public sealed class WskNativeHostClient : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        _disposed = true;
         // Cancelling first lets the read loop stop at its next check. A read that is blocked ends
         // when the streams are disposed, and the resulting exception is swallowed in ReadLoop.
         _cts.Cancel();
@@ -571,6 +570,7 @@ public sealed class WskNativeHostClient : IDisposable
             Shutdown();
         }
         catch { }
+        _disposed = true;
 
         try
         {

@@ -513,8 +513,8 @@ public class NdisNativeHost : IDisposable
         // Dispose stops the helper only once. _disposed also makes SendCommand drop any later
         // writes.
         if (_disposed) return;
-        _disposed = true;
         Stop();
+        _disposed = true;
         try { _cts.Dispose(); } catch { }
     }
 }

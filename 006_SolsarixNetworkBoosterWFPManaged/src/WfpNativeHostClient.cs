@@ -520,7 +520,6 @@ public sealed class WfpNativeHostClient : IDisposable
     {
         if (_disposed)
             return;
-        _disposed = true;
 
         _cts.Cancel();
         try
@@ -528,6 +527,7 @@ public sealed class WfpNativeHostClient : IDisposable
             Shutdown();
         }
         catch { }
+        _disposed = true;
 
         try
         {

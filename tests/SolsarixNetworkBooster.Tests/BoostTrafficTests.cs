@@ -168,8 +168,19 @@ public class BoostTrafficTests
             await Feed(services, game, Public, "ping"u8.ToArray());
             var expected = ProxyRequest(Public, "ping"u8.ToArray().Select(PBUdpServer.UdpSbox.Invert).ToArray());
             expected.AsSpan().WriteBoostHeader(5, false, Token);
+            var copy = await relay.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(expected, copy.Buffer);
             Assert.Equal(expected, await Receive(relay));
-            Assert.Equal(expected, await Receive(relay));
+
+            // The reply's source 1.1.1.1 has 1 as its third byte, as no IPv6 flag would.
+            var reply = new byte[6 + 4];
+            IPAddress.Parse("1.1.1.1").TryWriteBytes(reply, out _);
+            BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(4), 53);
+            "pong"u8.ToArray().Select(PBUdpServer.UdpSbox.Invert).ToArray().CopyTo(reply, 6);
+            await relay.SendAsync(reply, copy.RemoteEndPoint);
+            var back = await Receive(game);
+            Assert.Equal(reply[..6], back[..6]);
+            Assert.Equal("pong"u8.ToArray(), back[6..]);
         }
         finally
         {

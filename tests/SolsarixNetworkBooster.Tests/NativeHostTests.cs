@@ -99,17 +99,19 @@ public class NativeHostTests
     }
 
     [Fact]
-    public async Task Wsk_event_handler_initializes_updates_rules_and_frees()
+    public async Task Wsk_event_handler_initializes_updates_rules_frees_and_shuts_down_on_dispose()
     {
         File.Delete(EngineLog);
         var path = InstallStub($"pomelo-wsk-host-{Arch}.exe");
-        using var handler = new PBWskNativeHostEventHandler();
+        var handler = new PBWskNativeHostEventHandler();
         Assert.True(await handler.InitializeAsync(path, "LT-wsk", Drivers));
         await Logged(EngineLog, "[WSK] 01 " + Hex(BitConverter.GetBytes(6)) + Hex("LT-wsk"u8.ToArray()));
         await handler.UpdateProxyRulesAsync(["a.exe"], ["b.exe"]);
         await Logged(EngineLog, "[WSK] 20 " + RulesHex(["a.exe"], ["b.exe"]));
         handler.Free();
         await Logged(EngineLog, "[WSK] 02");
+        handler.Dispose();
+        await Logged(EngineLog, "[WSK] FF");
     }
 
     [Fact]

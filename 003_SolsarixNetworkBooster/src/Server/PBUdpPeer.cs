@@ -118,7 +118,7 @@ public class PBUdpPeer : RelayInfo, IDisposable
                     {
                         continue;
                     }
-                    var isV6 = payloadSpan[2] == 1;
+                    var isV6 = IPEndPoint.Parse(CachedDestination.EndPoint).AddressFamily == AddressFamily.InterNetworkV6;
                     var dataStart = isV6
                         ? ProxyResponseHeaderIPv6.GetLength()
                         : ProxyResponseHeaderIPv4.GetLength();

@@ -70,13 +70,13 @@ public class StatManager
     private static readonly byte[] EchoData        = new byte[] { 0x01, 0x02, 0x03, 0x04 };
     private static readonly byte[] EchoReceiveBuffer = new byte[4];
 
-    private async ValueTask StartPingAsync()
+    private async ValueTask StartPingAsync(CancellationToken cancellationToken)
     {
         var nextTick = StartedAt;
         using var client = new PomeUdpClient(false);
         while (true)
         {
-            if (cts.IsCancellationRequested)
+            if (cancellationToken.IsCancellationRequested)
                 break;
 
             if (Interop.RoutesInUsing != null)
@@ -101,7 +101,7 @@ public class StatManager
             nextTick = nextTick.AddSeconds(5);
 
             if (nextTick > DateTime.UtcNow)
-                await Task.Delay(Convert.ToInt32((nextTick.AddSeconds(5) - DateTime.UtcNow).TotalMilliseconds), cts.Token);
+                await Task.Delay(Convert.ToInt32((nextTick.AddSeconds(5) - DateTime.UtcNow).TotalMilliseconds), cancellationToken);
         }
     }
 
@@ -140,7 +140,7 @@ public class StatManager
         StoppedAt = null;
 
         // Not awaited, so the ping loop runs alongside the capture loop.
-        StartPingAsync();
+        StartPingAsync(cancellationToken);
 
         while (true)
         {
