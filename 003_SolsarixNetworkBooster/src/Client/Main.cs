@@ -310,18 +310,15 @@ namespace Solsarix.Network.Booster.Client
             await webView21.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.launchSettings = " + JsonConvert.SerializeObject(Program.LaunchSettings));
             webView21.CoreWebView2.Settings.IsStatusBarEnabled = false;
             webView21.CoreWebView2.AddHostObjectToScript("Solsarix", InteropeObject);
-            if (Program.OrbitShell)
+            webView21.CoreWebView2.NavigationCompleted += (_, _) =>
             {
-                webView21.CoreWebView2.NavigationCompleted += (_, _) =>
+                if (!IsDisposed && Opacity < 1)
                 {
-                    if (!IsDisposed && Opacity < 1)
-                    {
-                        Opacity = 1;
-                        RealShow();
-                        Activate();
-                    }
-                };
-            }
+                    Opacity = 1;
+                    RealShow();
+                    Activate();
+                }
+            };
             webView21.CoreWebView2.Navigate(Program.OrbitShell
                 ? "https://solsarix/orbit/index.html"
                 : "https://solsarix/app/index.html#/");

@@ -61,6 +61,9 @@ namespace Solsarix.Network.Booster.Client
         [STAThread]
         static void Main(string[] args)
         {
+            // res.dll, wwwroot and IPDB are opened by relative path; the setup, the Run entry and
+            // the shortcut start the client without setting its folder.
+            Environment.CurrentDirectory = AppContext.BaseDirectory;
             if (args.Any(arg => string.Equals(arg, "--uninstall-drivers", StringComparison.OrdinalIgnoreCase)))
             {
                 Environment.ExitCode = UninstallPackagedDrivers();
