@@ -172,7 +172,7 @@ public class BoostTrafficTests
             Assert.Equal(expected, copy.Buffer);
             Assert.Equal(expected, await Receive(relay));
 
-            // The reply's source 1.1.1.1 has 1 as its third byte, as no IPv6 flag would.
+            // 1.1.1.1 has 1 as its third byte, yet the reply is IPv4, as the game's destination is.
             var reply = new byte[6 + 4];
             IPAddress.Parse("1.1.1.1").TryWriteBytes(reply, out _);
             BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(4), 53);
