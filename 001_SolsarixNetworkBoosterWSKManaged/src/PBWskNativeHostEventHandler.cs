@@ -26,6 +26,8 @@ namespace Solsarix.Network.Booster.WSK.Managed
             if (_initialized)
                 return true;
 
+            // A client kept by Free is shut down before its replacement starts.
+            _client?.Dispose();
             _client = new WskNativeHostClient(this);
 
             // On any failure the client is disposed and cleared, so a later call starts from
@@ -62,8 +64,8 @@ namespace Solsarix.Network.Booster.WSK.Managed
 
         public void Free()
         {
-            // Only clears the initialized flag; _client is kept, and a later InitializeAsync will
-            // replace it without disposing it.
+            // Only clears the initialized flag; _client is kept until a later InitializeAsync
+            // disposes and replaces it.
             if (_initialized && _client != null)
             {
                 _client.Free();

@@ -26,18 +26,18 @@ namespace Solsarix.Network.Booster.WSK.Managed
         );
 
         /// <summary>
-        /// Trusts the process architecture on a 64-bit OS; a 32-bit process there reports x86, not
-        /// the real machine type.
+        /// On a 64-bit OS the OS architecture is the machine's, also for a 32-bit or emulated
+        /// process.
         /// </summary>
         public static Architecture GetSystemArchitecture()
         {
             if (Environment.Is64BitOperatingSystem)
             {
-                if (RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.X64)
+                if (RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.X64)
                     return Architecture.x64;
-                if (RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64)
+                if (RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64)
                     return Architecture.ARM64;
-                if (RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.X86)
+                if (RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.X86)
                     return Architecture.x86;
             }
             try

@@ -302,6 +302,9 @@ namespace Solsarix.Network.Booster.WSK.Managed
 
                 lock (_stateLock)
                 {
+                    // A Stop during the startup took the client, so the host is not started.
+                    if (_nativeHost == null)
+                        return false;
                     _started = true;
                 }
 
@@ -329,23 +332,25 @@ namespace Solsarix.Network.Booster.WSK.Managed
 
         public void Stop()
         {
+            WskNativeHostClient? nativeHost;
             lock (_stateLock)
             {
-                // Clears both flags, but a Start still running will set _started afterwards
-                // without knowing it was stopped.
+                // A Start still running keeps _starting, so no second Start runs beside it, and
+                // fails once its client is taken here.
                 if (!_started && !_starting)
                     return;
                 _started = false;
-                _starting = false;
+                nativeHost = _nativeHost;
+                _nativeHost = null;
             }
 
-            if (_nativeHost != null)
+            if (nativeHost != null)
             {
                 try
                 {
                     // ShutdownAsync gets at most 5 s; the client is disposed afterwards whether or
                     // not it finished.
-                    _nativeHost.ShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+                    nativeHost.ShutdownAsync().Wait(TimeSpan.FromSeconds(5));
                 }
                 catch (Exception ex)
                 {
@@ -353,8 +358,7 @@ namespace Solsarix.Network.Booster.WSK.Managed
                 }
                 finally
                 {
-                    _nativeHost.Dispose();
-                    _nativeHost = null;
+                    nativeHost.Dispose();
                 }
             }
         }

@@ -48,6 +48,8 @@ public class NdisNativeHost : IDisposable
             _readyTcs = new TaskCompletionSource<bool>();
             _startResultTcs = new TaskCompletionSource<(bool ok, string error)>();
 
+            // A helper that exited by itself is still held; it is released before the next one.
+            KillProcess();
             _cts.Dispose();
             _cts = new CancellationTokenSource();
 
@@ -171,11 +173,11 @@ public class NdisNativeHost : IDisposable
     {
         lock (_stateLock)
         {
-            // Stop also cancels an attempt still in progress: clearing _starting lets a later
-            // Start go ahead.
-            if (!_started && !_starting) return;
+            // Stop also ends an attempt still in progress. That Start clears _starting itself when
+            // it returns, so no later Start runs beside it. A helper that exited by itself is
+            // still released here.
+            if (!_started && !_starting && _process == null) return;
             _started = false;
-            _starting = false;
         }
 
         try
@@ -194,6 +196,9 @@ public class NdisNativeHost : IDisposable
         catch { }
 
         KillProcess();
+        // A Start still waiting for the helper stops waiting; the helper is gone.
+        _readyTcs.TrySetResult(false);
+        _startResultTcs.TrySetResult((false, "stopped"));
         Log("Stopped");
     }
 

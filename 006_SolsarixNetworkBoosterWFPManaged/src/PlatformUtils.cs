@@ -32,14 +32,15 @@ public static class PlatformUtils
     /// </summary>
     public static Architecture GetSystemArchitecture()
     {
-        // First, try using RuntimeInformation
+        // First, try using RuntimeInformation; OSArchitecture is the machine's, also for a 32-bit
+        // or emulated process
         if (Environment.Is64BitOperatingSystem)
         {
-            if (RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64)
+            if (RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64)
                 return Architecture.ARM64;
-            if (RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.X64)
+            if (RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.X64)
                 return Architecture.x64;
-            if (RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.X86)
+            if (RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.X86)
                 return Architecture.x86;
         }
 

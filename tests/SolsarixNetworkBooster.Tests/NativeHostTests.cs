@@ -110,6 +110,10 @@ public class NativeHostTests
         await Logged(EngineLog, "[WSK] 20 " + RulesHex(["a.exe"], ["b.exe"]));
         handler.Free();
         await Logged(EngineLog, "[WSK] 02");
+        // Initializing again replaces the freed host, which is shut down.
+        Assert.True(await handler.InitializeAsync(path, "LT-wsk", Drivers));
+        await Logged(EngineLog, "[WSK] FF");
+        File.Delete(EngineLog);
         handler.Dispose();
         await Logged(EngineLog, "[WSK] FF");
     }
@@ -175,6 +179,18 @@ public class NativeHostTests
         ndis.Stop();
         Assert.False(ndis.IsStarted);
         await Logged(log, "[STDERR] FF");
+
+        // A Stop while Start still waits for a helper that has not answered ends that Start, so a
+        // later Start runs alone.
+        File.Copy("/bin/cat", path, true);
+        File.Delete(log);
+        var waiting = Task.Run(() => ndis.Start("bearer", "echo"));
+        await Logged(log, "Waiting for Ready");
+        ndis.Stop();
+        Assert.False(await waiting.WaitAsync(TimeSpan.FromSeconds(5)));
+        InstallStub(Path.GetFileName(path));
+        Assert.True(ndis.Start("bearer", "echo"));
+        Assert.True(ndis.IsStarted);
     }
 
     [Fact]
