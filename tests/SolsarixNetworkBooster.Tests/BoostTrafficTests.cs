@@ -3,7 +3,10 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Solsarix.Network.Booster.Client;
 using Solsarix.Network.Booster.Client.Booster;
+using Solsarix.Network.Booster.Client.Models;
 using Solsarix.Network.Booster.Client.Utils;
 using Solsarix.Network.Booster.Server;
 using Solsarix.Network.Booster.Shared;
@@ -70,9 +73,9 @@ public class BoostTrafficTests
     static UdpClient LocalUdp() => new(new IPEndPoint(IPAddress.Loopback, 0));
     static int PortOf(UdpClient socket) => ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
 
-    static async Task Until(Func<bool> condition)
+    static async Task Until(Func<bool> condition, int tries = 100)
     {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        for (var i = 0; i < tries && !condition(); i++) await Task.Delay(50);
         Assert.True(condition());
     }
 
@@ -84,6 +87,10 @@ public class BoostTrafficTests
         using var services = Boosting(((IPEndPoint)relay.LocalEndpoint).Port);
         _ = services.GetRequiredService<PBTcpServer>().StartAsync(CancellationToken.None);
         var sbox = new Sbox(Token);
+
+        // Only 127.0.0.1 takes the game's traffic; another address of this machine is refused.
+        using (var stranger = new TcpClient())
+            await Assert.ThrowsAnyAsync<SocketException>(() => stranger.ConnectAsync(IPAddress.Parse("127.0.0.2"), 7100));
 
         LangtuWire.Configure("", 0);
         using (var game = new TcpClient())
@@ -158,6 +165,13 @@ public class BoostTrafficTests
             Assert.Equal(Public.Address, new IPAddress(back.AsSpan(0, 4)));
             Assert.Equal(Public.Port, BinaryPrimitives.ReadUInt16BigEndian(back.AsSpan(4)));
             Assert.Equal("pong"u8.ToArray(), back[6..]);
+
+            // A second destination from the same socket gets a first frame of its own.
+            var other = IPEndPoint.Parse("8.8.4.4:53");
+            await Feed(services, game, other, "ping"u8.ToArray());
+            var next = await Receive(relay);
+            Assert.Equal(0x10, next[2]);
+            Assert.Equal(other, new IPEndPoint(new IPAddress(next.AsSpan(8, 4)), BinaryPrimitives.ReadUInt16BigEndian(next.AsSpan(12))));
         }
 
         LangtuWire.Configure("oem", 0);
@@ -237,6 +251,10 @@ public class BoostTrafficTests
             TcpRoutes = new() { ["*"] = new() { ["*"] = $"127.0.0.1:{((IPEndPoint)relay.LocalEndpoint).Port}|5" } },
             UdpRoutes = new() { ["*"] = new() { ["*"] = $"127.0.0.1:{PortOf(udpRelay)}|5" } },
         }];
+        // The route in use answers its pings.
+        using var echo = LocalUdp();
+        _ = Task.Run(async () => { while (true) { var r = await echo.ReceiveAsync(); await echo.SendAsync(r.Buffer, r.RemoteEndPoint); } });
+        Interop.RoutesInUsing = new() { ["r1"] = new RouteViewModel { Ping = echo.Client.LocalEndPoint!.ToString() } };
         var sm = services.GetRequiredService<StatManager>();
         var run = sm.Start().AsTask();
         _ = services.GetRequiredService<PBTcpServer>().StartAsync(CancellationToken.None);
@@ -258,6 +276,15 @@ public class BoostTrafficTests
         Assert.Equal(14 + 4, process.Destinations[udp].Sum());
         Assert.Equal([14 + 5 + 14 + 4], sm.Traffics);
 
+        // The page reads the relays as GetStatistics writes them; a flow that goes direct has no relay.
+        var converter = new IPEndPointConverter();
+        var direct = JsonConvert.DeserializeObject<RelayInfo>(JsonConvert.SerializeObject(new RelayInfo { Source = Public }, converter), converter);
+        Assert.Equal(Public, direct!.Source);
+        Assert.Null(direct.Relay);
+
+        // Routes are pinged at Start and then every 5 seconds.
+        await Until(() => sm.Nodes.TryGetValue("r1", out var node) && node.Latencies.Count >= 2, 140);
+        Interop.RoutesInUsing = null;
         sm.Stop();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.NotNull(sm.StoppedAt);

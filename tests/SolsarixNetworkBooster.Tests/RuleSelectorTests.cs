@@ -61,6 +61,19 @@ public class RuleSelectorTests
     }
 
     [Fact]
+    public void A_new_rule_list_replaces_the_routes_resolved_under_the_old_one()
+    {
+        using var services = TestSetup.Services();
+        var rules = services.GetRequiredService<IRulesManager>();
+        var selector = services.GetRequiredService<RuleSelector>();
+        var dest = IPEndPoint.Parse("8.8.8.8:80");
+        rules.CurrentRules = [TestSetup.RuleForAll("127.0.0.1:9000|5")];
+        Assert.Equal(5, selector.Resolve((uint)Environment.ProcessId, null!, dest, true).RelayChannel);
+        rules.CurrentRules = [TestSetup.RuleForAll("127.0.0.1:9001|6")];
+        Assert.Equal(6, selector.Resolve((uint)Environment.ProcessId, null!, dest, true).RelayChannel);
+    }
+
+    [Fact]
     public void Rules_are_read_through_AddJsonRulesManager()
     {
         var path = Path.GetTempFileName();

@@ -43,5 +43,11 @@ public class SettingsAndGeoTests
         Assert.Equal("US", hit?.Country);
         Assert.Equal("8.8.8.0", hit?.Range.From);
         Assert.Null(await table.SeekAsync(IPAddress.Parse("5.5.5.5")));
+        Assert.Null(await table.SeekAsync(IPAddress.Parse("10.0.0.1")));
+
+        // The search's first offset falls on the first row's newline; the address is in the second row.
+        File.WriteAllText(csv, "1.0.0.0,1.0.0.255,AU,QL\n2.0.0.0,2.0.0.255,CN,F\n");
+        using var two = new IpLocationCsv(csv, IpType.IPv4);
+        Assert.Equal("CN", (await two.SeekAsync(IPAddress.Parse("2.0.0.1")))?.Country);
     }
 }

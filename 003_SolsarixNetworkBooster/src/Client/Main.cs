@@ -87,11 +87,17 @@ namespace Solsarix.Network.Booster.Client
 
         // 只在 Win10 时用 Region 手动圆角
         [DllImport("gdi32.dll")] static extern nint CreateRoundRectRgn(int x, int y, int w, int h, int rx, int ry);
+        [DllImport("gdi32.dll")] static extern bool DeleteObject(nint ho);
 
         void SetRoundedRegion()
         {
+            // Region.FromHrgn copies the GDI region, so each resize releases that handle and the
+            // region it replaces.
             var r = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 20, 20);
+            var old = Region;
             Region = Region.FromHrgn(r);
+            DeleteObject(r);
+            old?.Dispose();
         }
 
         protected override void OnResize(EventArgs e)
@@ -108,7 +114,8 @@ namespace Solsarix.Network.Booster.Client
 
         public void Dispose()
         {
-            try { zip?.Dispose(); } catch { }
+            // Component.Dispose runs Dispose(true), which closes the zip with the form.
+            base.Dispose();
         }
 
         public void RealShow()
@@ -294,13 +301,13 @@ namespace Solsarix.Network.Booster.Client
                 "    let _args = args.map(x => typeof x == 'string' ? x : JSON.stringify(x));\n" +
                 "    let text = _args.join(' ');\n" +
                 "    log(text, 'warn');\n" +
-                "    originLog(...args);\n" +
+                "    originWarn(...args);\n" +
                 "}\n" +
                 "console.error = function(...args) {\n" +
                 "    let _args = args.map(x => typeof x == 'string' ? x : JSON.stringify(x));\n" +
                 "    let text = _args.join(' ');\n" +
                 "    log(text, 'error');\n" +
-                "    originLog(...args);\n" +
+                "    originError(...args);\n" +
                 "}\n" +
                 "window.onerror = function (errorMsg, url, lineNumber) {\n" +
                 "  window.chrome.webview.hostObjects.Solsarix.Log(errorMsg + ' ' + url + ' ' + lineNumber, 'error');\n" +
@@ -386,6 +393,10 @@ namespace Solsarix.Network.Booster.Client
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                try { zip?.Dispose(); } catch { }
             }
             base.Dispose(disposing);
         }

@@ -35,7 +35,7 @@ public class PBTcpServer : IDisposable
         {
             serverV6 = null;
         }
-        serverV4 = new TcpListener(new IPEndPoint(IPAddress.Any, 7100));
+        serverV4 = new TcpListener(new IPEndPoint(IPAddress.Loopback, 7100));
         serverV4.Server.NoDelay = true;
     }
 
@@ -104,8 +104,8 @@ public class PBTcpServer : IDisposable
                 {
                     await destStream.WriteAsync(mem, cancellationToken);
                     sm.SetTraffic(ri.ProcessName, cachedDest, c);
-                    ri.Traffic += c;
-                    TrafficStat.Traffic += c;
+                    lock (ri) ri.Traffic += c;
+                    Interlocked.Add(ref TrafficStat.Traffic, c);
                     ri.LastActiveAt = DateTime.UtcNow;
                 }
             }
@@ -279,7 +279,7 @@ public class PBTcpServer : IDisposable
                 Protocol = DestinationProtocol.TCP
             };
 
-            TrafficStat.Traffic += size;
+            Interlocked.Add(ref TrafficStat.Traffic, size);
             sm.SetTraffic(processName, cachedDest, size);
             relayInfo.Add(ri);
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);

@@ -68,7 +68,7 @@ public class PBUdpPeer : RelayInfo, IDisposable
             {
                 sm.SetTraffic(processName, realDest, r.ReceivedBytes);
                 Traffic += r.ReceivedBytes;
-                TrafficStat.Traffic += r.ReceivedBytes;
+                Interlocked.Add(ref TrafficStat.Traffic, r.ReceivedBytes);
                 LastActiveAt = DateTime.UtcNow;
             }
 

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace Solsarix.Network.Booster.Server
 {
     /// <summary>
-    /// Listens for UDP on port 7100, IPv4 on all interfaces and IPv6 on loopback only, and passes
+    /// Listens for UDP on port 7100, IPv4 and IPv6 on loopback only, and passes
     /// each datagram to the interceptor without awaiting it.
     /// </summary>
     public class PBUdpServer : IDisposable
@@ -28,7 +28,7 @@ namespace Solsarix.Network.Booster.Server
         {
             // Binding here means a port already in use throws from the constructor; only the IPv6
             // bind is allowed to fail.
-            serverV4 = new PomeUdpClient(new IPEndPoint(IPAddress.Any, 7100));
+            serverV4 = new PomeUdpClient(new IPEndPoint(IPAddress.Loopback, 7100));
             try
             {
                 // Bound to loopback only, so IPv6 traffic is accepted just from this machine.
@@ -104,6 +104,12 @@ namespace Solsarix.Network.Booster.Server
                     {
                         var asyncResult = server.ReceiveAsync(mo.Memory, cancellationToken);
                         result = await asyncResult;
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The server was disposed: no later receive can succeed.
+                        mo.Dispose();
+                        break;
                     }
                     catch
                     {
@@ -208,17 +214,18 @@ namespace Solsarix.Network.Booster.Server
 
         public PomeUdpClient(int port, bool isIPv6)
         {
+            this.isIPv6 = isIPv6;
             var family = isIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
-            // This constructor binds to IPv4 Any even when isIPv6 is true.
-            this.Client = new Socket(family, SocketType.Dgram, isIPv6 ? ProtocolType.IPv6 : ProtocolType.IP);
-            Bind(new IPEndPoint(IPAddress.Any, port));
+            this.Client = new Socket(family, SocketType.Dgram, ProtocolType.Udp);
             this.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, MaxUDPSize);
             this.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, MaxUDPSize);
 
+            // Dual mode can only be switched on before the bind.
             if (isIPv6)
             {
                 try { this.Client.DualMode = true; } catch { }
             }
+            Bind(new IPEndPoint(isIPv6 ? IPAddress.IPv6Any : IPAddress.Any, port));
         }
 
         public void Bind(EndPoint localEP)

@@ -21,6 +21,12 @@ public static class PrivateNetworkAddressUtils
             return true; // Treat unknown addresses as private for safety
         }
 
+        // An IPv4-mapped address, as dual-mode sockets report, is checked as the IPv4 address.
+        if (ipAddress.IsIPv4MappedToIPv6)
+        {
+            ipAddress = ipAddress.MapToIPv4();
+        }
+
         // Check for loopback first (handles all loopback cases)
         if (IPAddress.IsLoopback(ipAddress))
         {

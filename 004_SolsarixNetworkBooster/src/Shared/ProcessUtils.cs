@@ -56,7 +56,7 @@ public static class ProcessUtils
         {
             try
             {
-                _ = Process.GetProcessById((int)kvp.Key);
+                Process.GetProcessById((int)kvp.Key).Dispose();
             }
             catch
             {

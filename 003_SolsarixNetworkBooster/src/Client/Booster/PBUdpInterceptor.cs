@@ -91,19 +91,18 @@ namespace Solsarix.Network.Booster.Client.Booster
             {
                 RuleSelectResult rule;
 
-                // The result is cached per pid, destination and protocol, so rule changes do not
-                // reach flows already resolved.
+                // The result is cached per pid, destination and protocol until the rule list is
+                // replaced.
                 rule = rs.Resolve(receiveResult.ProcessId, receiveResult.SourceEndPoint, receiveResult.Destination, false);
 
 
                 var relayEndPoint = rule.RelayEndPoint;
                 var key = receiveResult.SourceEndPoint.ToString();
-                var isNewPeer = false;
-                // The GetOrAdd factory can run more than once under a race; isNewPeer is just a
-                // captured flag, so it can be set by a factory whose peer was discarded.
+                // The GetOrAdd factory can run more than once under a race; only the peer that was
+                // stored is new, and one built for a lost race is disposed.
+                PBUdpPeer? created = null;
                 var peer = peers.GetOrAdd(key, (key) =>
                 {
-                    isNewPeer = true;
                     PomeUdpClient local;
                     // Only passthrough IPv6 flows get an IPv6 local socket; relayed traffic always
                     // leaves over IPv4.
@@ -133,9 +132,12 @@ namespace Solsarix.Network.Booster.Client.Booster
 
                     // The session id is chosen once per peer in 1..int.MaxValue-1, so it is never
                     // 0 and fits a signed int.
-                    return new PBUdpPeer(local, remote, receiveResult.SourceEndPoint, services.GetRequiredService<StatManager>(), rule.ProcessName, receiveResult.Destination.ToString()) { LangtuSession = (uint)Random.Shared.Next(1, int.MaxValue), PortKey = receiveResult.PortKey, Bypass = rule.Conclusion is RuleSelectConclusionType.Passthrough, Relay = relayEndPoint };
+                    return created = new PBUdpPeer(local, remote, receiveResult.SourceEndPoint, services.GetRequiredService<StatManager>(), rule.ProcessName, receiveResult.Destination.ToString()) { LangtuSession = (uint)Random.Shared.Next(1, int.MaxValue), PortKey = receiveResult.PortKey, Bypass = rule.Conclusion is RuleSelectConclusionType.Passthrough, Relay = relayEndPoint };
                 });
 
+                var isNewPeer = peer == created;
+                if (created != null && !isNewPeer)
+                    created.Dispose();
                 if (isNewPeer)
                 {
                     peer.StartForwardAsync();
@@ -184,10 +186,10 @@ namespace Solsarix.Network.Booster.Client.Booster
                     // destination, the rest is framed as a flow continuation.
                     var to2 = relayEndPoint;
                     if (LangtuWire.Port > 0 && to2 != null) to2 = new IPEndPoint(to2.Address, LangtuWire.Port);
-                    // The first frame, and then at least one every 30 s, carries the full
-                    // destination in an 18-byte header. The other frames carry a 7-byte
-                    // continuation header.
-                    var first = peer.LangtuFreshUntil <= DateTime.UtcNow;
+                    // The first frame, the first to each new destination, and then at least one
+                    // every 30 s, carries the full destination in an 18-byte header. The other
+                    // frames carry a 7-byte continuation header.
+                    var first = peer.LangtuFreshUntil <= DateTime.UtcNow || !dest.Equals(peer.Destination);
                     var hdrLen = first ? 18 : 7;
                     // Rented buffers can be larger than asked for, so only hdrLen + bodyLength
                     // bytes are sent.
@@ -237,7 +239,7 @@ namespace Solsarix.Network.Booster.Client.Booster
                         for (var i = 0; i < extra; i++)
                         {
                             await peer.Client.SendAsync(wholeBuffer, relayEndPoint, cancellationToken);
-                            TrafficStat.Traffic += length;
+                            Interlocked.Add(ref TrafficStat.Traffic, length);
                         }
                     }
                     catch (SocketException) { }
@@ -249,7 +251,7 @@ namespace Solsarix.Network.Booster.Client.Booster
                 // actually sent.
                 sm.SetTraffic(rule.ProcessName, peer.CachedDestination, receiveResult.WholeBuffer.Length);
                 peer.Traffic += receiveResult.WholeBuffer.Length;
-                TrafficStat.Traffic += receiveResult.WholeBuffer.Length;
+                Interlocked.Add(ref TrafficStat.Traffic, receiveResult.WholeBuffer.Length);
             }
             finally
             {

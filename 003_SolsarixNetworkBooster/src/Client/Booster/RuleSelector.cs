@@ -12,6 +12,7 @@ namespace Solsarix.Network.Booster.Client.Booster
         private IRulesManager rm;
         private IGeoProvider geo;
         private readonly ConcurrentDictionary<RuleSelectorInput, RuleSelectResult> cache;
+        private List<BoostRule>? cachedRules;
         public RuleSelector(IRulesManager rm, IGeoProvider geo)
         {
             this.rm = rm;
@@ -20,12 +21,23 @@ namespace Solsarix.Network.Booster.Client.Booster
         }
 
         /// <summary>
-        /// The first resolve for a given input wins for the whole process lifetime; nothing evicts
-        /// entries or reacts to rule changes.
+        /// A resolve is kept while the rule list stays the same and the pid keeps its program; a
+        /// new rule list drops them all.
         /// </summary>
         public RuleSelectResult Resolve(uint pid, IPEndPoint from, IPEndPoint dest, bool isTcp)
         {
-            return cache.GetOrAdd(new RuleSelectorInput { Pid = pid, Dest = dest.ToString(), IsTcp = isTcp }, _ => InternalResolve(pid, from, dest, isTcp));
+            var rules = rm.CurrentRules;
+            if (!ReferenceEquals(rules, cachedRules))
+            {
+                cache.Clear();
+                cachedRules = rules;
+            }
+            var key = new RuleSelectorInput { Pid = pid, Dest = dest.ToString(), IsTcp = isTcp };
+            var result = cache.GetOrAdd(key, _ => InternalResolve(pid, from, dest, isTcp));
+            // A pid now held by another program is resolved afresh.
+            if (result.ProcessName != ProcessUtils.GetProcessName(pid))
+                cache[key] = result = InternalResolve(pid, from, dest, isTcp);
+            return result;
         }
 
         // CIDR parse. Network/prefix is big-endian (most significant byte first).

@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Solsarix.Network.Booster.Client.Geo;
 
-public class GeoIpProvider : IGeoProvider
+public class GeoIpProvider : IGeoProvider, IDisposable
 {
     private MaxMind.Db.Reader reader;
 
@@ -33,8 +33,11 @@ public class GeoIpProvider : IGeoProvider
             return null;
         }
 
-        return info["country_code"].ToString().ToLower();
+        return info["country_code"].ToString().ToLowerInvariant();
     }
+
+    // The scope that made this instance closes the database with it.
+    public void Dispose() => reader.Dispose();
 }
 
 public static class GeoIpProviderExtensions

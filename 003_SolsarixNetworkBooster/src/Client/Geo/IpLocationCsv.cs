@@ -40,8 +40,9 @@ public class IpLocationCsv : IDisposable
             if (from == null)
                 from = 0;
 
+            // to is the last byte of the range, as in the recursive calls below.
             if (to == null)
-                to = stream.Length;
+                to = stream.Length - 1;
 
             if (to < from)
                 return null;
@@ -84,9 +85,9 @@ public class IpLocationCsv : IDisposable
             // Below this row the search continues before its first byte; above it, after its
             // newline.
             if (addressIntegerValue < beginIntegerValue)
-                return await SeekAsync(address, from, beginValue - 1);
+                return await SeekAsync(address, from, beginValue - 1, cancellationToken);
 
-            return await SeekAsync(address, endValue + 1, to);
+            return await SeekAsync(address, endValue + 1, to, cancellationToken);
         }
         catch (FormatException)
         {
@@ -126,12 +127,13 @@ public class IpLocationCsv : IDisposable
     }
 
     /// <summary>
-    /// Scans back to the previous newline for the start and forward to the next for the end; the
-    /// file's first and last bytes bound the row.
+    /// Scans back from the byte before pos to the previous newline for the start and forward from
+    /// pos to the next for the end, so a newline at pos ends its own row; the file's first and
+    /// last bytes bound the row.
     /// </summary>
     private (long, long) FindRowRange(long pos)
     {
-        long begin    = pos;
+        long begin    = Math.Max(pos - 1, 0);
         long start    = 0;
         long end      = stream.Length - 1;
 

@@ -13,6 +13,9 @@ public class IPEndPointConverter : JsonConverter
     public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
     {
         var str = reader.Value?.ToString();
+        // A null endpoint (a flow that goes direct has no relay) reads back as null.
+        if (str == null)
+            return null;
 
         var parts = str.Split(':');
         // Exactly one colon is accepted; any other count, an IPv6 address included, throws.

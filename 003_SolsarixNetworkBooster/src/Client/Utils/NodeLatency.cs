@@ -101,7 +101,7 @@ public class StatManager
             nextTick = nextTick.AddSeconds(5);
 
             if (nextTick > DateTime.UtcNow)
-                await Task.Delay(Convert.ToInt32((nextTick.AddSeconds(5) - DateTime.UtcNow).TotalMilliseconds), cancellationToken);
+                await Task.Delay(Convert.ToInt32((nextTick - DateTime.UtcNow).TotalMilliseconds), cancellationToken);
         }
     }
 

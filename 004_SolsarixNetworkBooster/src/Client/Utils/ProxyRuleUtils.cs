@@ -240,7 +240,7 @@ public static class ProxyRuleUtils
             {
                 // Any exception from the lookup, including access denied, removes the entry, not
                 // only a process that has exited.
-                _ = System.Diagnostics.Process.GetProcessById((int)kvp.Key);
+                System.Diagnostics.Process.GetProcessById((int)kvp.Key).Dispose();
             }
             catch
             {
