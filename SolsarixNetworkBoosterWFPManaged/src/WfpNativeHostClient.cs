@@ -173,17 +173,17 @@ public sealed class WfpNativeHostClient : IDisposable
 
     public void SetProxyRules(ReadOnlySpan<ProxyRuleEntry> rules)
     {
-        var handle = ArrayPool<byte>.Shared.Rent(4 + rules.Length * 8);
+        var payload = ArrayPool<byte>.Shared.Rent(4 + rules.Length * 8);
         try
         {
-            BinaryPrimitives.WriteUInt32LittleEndian(handle.AsSpan(0, 4), (uint)rules.Length);
+            BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(0, 4), (uint)rules.Length);
             var rulesBytes = MemoryMarshal.AsBytes(rules);
-            rulesBytes.CopyTo(handle.AsSpan(4));
-            SendCommand(NativeHostProtocol.CommandType.SetProxyRules, handle.AsSpan(0, 4 + rules.Length * 8));
+            rulesBytes.CopyTo(payload.AsSpan(4));
+            SendCommand(NativeHostProtocol.CommandType.SetProxyRules, payload.AsSpan(0, 4 + rules.Length * 8));
         }
         finally
         {
-            ArrayPool<byte>.Shared.Return(handle);
+            ArrayPool<byte>.Shared.Return(payload);
         }
     }
 

@@ -440,14 +440,14 @@ public sealed class WskNativeHostClient : IDisposable
 
     private void HandleTcpConnEvent(WskNativeHostProtocol.EventType type, ReadOnlySpan<byte> payload)
     {
-        // The minimum is 95 bytes: id 8, pid 4, flag 4, direction 1, family 2, then two 28-byte
+        // The minimum is 95 bytes: id 8, flag 4, pid 4, direction 1, family 2, then two 28-byte
         // address slots at offsets 19 and 47.
         if (payload.Length < 8 + 4 + 4 + 1 + 2 + 28 + 28)
             return;
 
         var id = BinaryPrimitives.ReadUInt64LittleEndian(payload);
-        var processId = BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(8));
-        var filteringFlag = BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(12));
+        var filteringFlag = BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(8));
+        var processId = BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(12));
         var direction = payload[16];
         var ipFamily = BinaryPrimitives.ReadUInt16LittleEndian(payload.Slice(17));
         var localAddr = payload.Slice(19, 28);
@@ -456,13 +456,13 @@ public sealed class WskNativeHostClient : IDisposable
         switch (type)
         {
             case WskNativeHostProtocol.EventType.TcpConnectRequest:
-                _eventHandler?.OnTcpConnectRequest(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
+                _eventHandler?.OnTcpConnectRequest(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
                 break;
             case WskNativeHostProtocol.EventType.TcpConnected:
-                _eventHandler?.OnTcpConnected(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
+                _eventHandler?.OnTcpConnected(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
                 break;
             case WskNativeHostProtocol.EventType.TcpClosed:
-                _eventHandler?.OnTcpClosed(id, filteringFlag, direction, ipFamily, localAddr, remoteAddr, processId);
+                _eventHandler?.OnTcpClosed(id, processId, direction, ipFamily, localAddr, remoteAddr, filteringFlag);
                 break;
         }
     }
@@ -506,8 +506,8 @@ public sealed class WskNativeHostClient : IDisposable
 
     private void HandleUdpConnectRequest(ReadOnlySpan<byte> payload)
     {
-        // The minimum is 74 bytes. In this event the flag comes before the pid, the reverse of the
-        // TCP order, with addresses at offsets 18 and 46.
+        // The minimum is 74 bytes: the flag comes before the pid, as in the TCP events, with
+        // addresses at offsets 18 and 46.
         if (payload.Length < 8 + 4 + 4 + 2 + 28 + 28)
             return;
 

@@ -9,7 +9,7 @@ namespace Solsarix.Network.Booster.Client
 {
     public class Main : Form, IDisposable
     {
-        public Interop? InteropeObject;
+        public Interop? InteropObject;
 
         internal Microsoft.Web.WebView2.WinForms.WebView2 WebView2 => webView21;
 
@@ -190,7 +190,7 @@ namespace Solsarix.Network.Booster.Client
             Text = Program.LaunchSettings.Title;
         }
 
-        FileExtensionContentTypeProvider fectp = new FileExtensionContentTypeProvider();
+        FileExtensionContentTypeProvider contentTypeProvider = new FileExtensionContentTypeProvider();
         string? wwwRootPath = "wwwroot"; // 默认路径，开发阶段需要自己拼写
 
         private void HandleRequest(object? sender, CoreWebView2WebResourceRequestedEventArgs args)
@@ -210,7 +210,7 @@ namespace Solsarix.Network.Booster.Client
             lock (_zipLock) // ← 加锁
             using (var stream = e.Open())
             {
-                if (!fectp.TryGetContentType(Path.GetFileName(u), out string? contentType))
+                if (!contentTypeProvider.TryGetContentType(Path.GetFileName(u), out string? contentType))
                     contentType = "application/octet-stream";
                 var ms = new MemoryStream();
                 stream.CopyTo(ms);
@@ -228,7 +228,7 @@ namespace Solsarix.Network.Booster.Client
 
         private async void Form1_Load(object sender, EventArgs e)
         {
-            InteropeObject = new Interop(this, webView21);
+            InteropObject = new Interop(this, webView21);
 
             // 加载玩家在「高级设置」里保存的偏好（加载时由用户已勾选决定）
             if (ClientSettingsStore.Current.BlockWin)
@@ -240,7 +240,7 @@ namespace Solsarix.Network.Booster.Client
             // 不可见，但是一旦客户走远程桌面（RDP）、沙盘或者没开 GPU 的 VDI，Chromium
             // 的 GPU 进程就会因为拿不到渲染后端直接崩溃整个 WebView2。我们先把硬件
             // 加速关掉，剩下的页面依然可用（只是 GPU 合成退回软件渲染）。
-            var chatty = !ClientSettingsStore.Current.Hardware
+            var disableGpu = !ClientSettingsStore.Current.Hardware
                          || !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("SOLSARIX_DISABLE_GPU"));
             if (Program.OrbitShell)
             {
@@ -249,7 +249,7 @@ namespace Solsarix.Network.Booster.Client
                 Environment.SetEnvironmentVariable("WEBVIEW2_DEFAULT_BACKGROUND_COLOR", "00000000");
             }
             var env = new CoreWebView2EnvironmentOptions(
-                "--allow-insecure-localhost --disable-web-security" + (chatty ? " --disable-gpu" : ""));
+                "--allow-insecure-localhost --disable-web-security" + (disableGpu ? " --disable-gpu" : ""));
             CoreWebView2Environment ev = await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Program.LaunchSettings.Title), options: env);
             await webView21.EnsureCoreWebView2Async(ev);
             if (Program.OrbitShell)
@@ -316,7 +316,7 @@ namespace Solsarix.Network.Booster.Client
                 );
             await webView21.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.launchSettings = " + JsonConvert.SerializeObject(Program.LaunchSettings));
             webView21.CoreWebView2.Settings.IsStatusBarEnabled = false;
-            webView21.CoreWebView2.AddHostObjectToScript("Solsarix", InteropeObject);
+            webView21.CoreWebView2.AddHostObjectToScript("Solsarix", InteropObject);
             webView21.CoreWebView2.NavigationCompleted += (_, _) =>
             {
                 if (!IsDisposed && Opacity < 1)
@@ -350,8 +350,8 @@ namespace Solsarix.Network.Booster.Client
             Hide();
             sw?.Dispose();
             fs?.Dispose();
-            InteropeObject!.StopBoost();
-            InteropeObject?.Dispose();
+            InteropObject!.StopBoost();
+            InteropObject?.Dispose();
         }
 
         internal bool forceExit = false;
@@ -367,14 +367,14 @@ namespace Solsarix.Network.Booster.Client
                     // 直接缩到后台 —— 窗口可能还在加速，所以一定要先 Cancel 再交给 UI 线程
                     // 去做隐藏，避免我们自己触发的隐藏事件被再次 FormClosing 拦下。
                     e.Cancel = true;
-                    BeginInvoke(new Action(() => InteropeObject?.HideToTray()));
+                    BeginInvoke(new Action(() => InteropObject?.HideToTray()));
                     return;
                 }
                 if (!string.Equals(action, "exit", StringComparison.OrdinalIgnoreCase))
                 {
                     // ask：询问玩家选哪个
                     e.Cancel = true;
-                    BeginInvoke(new Action(() => InteropeObject?.PromptClose()));
+                    BeginInvoke(new Action(() => InteropObject?.PromptClose()));
                     return;
                 }
             }

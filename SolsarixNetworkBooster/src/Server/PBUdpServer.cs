@@ -127,7 +127,7 @@ namespace Solsarix.Network.Booster.Server
                     // bodyLength is the payload after the proxy header, e.g. 100 received bytes
                     // with a header of length 20 leave 80; a datagram shorter than the header
                     // gives a negative value.
-                    var rst = new UdpInterceptorResult()
+                    var interceptorResult = new UdpInterceptorResult()
                     {
                         bodyLength = result.ReceivedBytes - (isIPv6 ? ProxyRequestHeaderIPv6.GetLength() : ProxyRequestHeaderIPv4.GetLength()),
                         memoryOwner = mo,
@@ -136,7 +136,7 @@ namespace Solsarix.Network.Booster.Server
                     };
 
                     // 非阻塞：不等待处理结果，循环立即继续接收
-                    udpInterceptor.ReceiveAsync(rst, cancellationToken);
+                    udpInterceptor.ReceiveAsync(interceptorResult, cancellationToken);
                 }
                 catch (Exception ex)
                 {

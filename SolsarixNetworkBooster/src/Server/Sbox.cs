@@ -5,8 +5,8 @@ namespace Solsarix.Network.Booster.Server
     /// </summary>
     public class Sbox
     {
-        private byte[] permuteDictionary = new byte[256];
-        private byte[] invertDictionary = new byte[256];
+        private byte[] permuteTable = new byte[256];
+        private byte[] invertTable = new byte[256];
 
         public Sbox(uint token)
         {
@@ -14,42 +14,42 @@ namespace Solsarix.Network.Booster.Server
             {
                 // Begins as a rotation of 0..255 starting at 0xCC; the byte cast wraps, so every
                 // value appears exactly once.
-                permuteDictionary[i] = (byte)(0xCC + i);
+                permuteTable[i] = (byte)(0xCC + i);
             }
 
 
-            ulong asm = token;
+            ulong state = token;
             for (uint i = 0; i <= 0xFF; i += 8) 
             {
                 // Each step of the multiplicative hash yields 8 bytes; each byte drives one swap
                 // in the current block of 8.
-                asm *= 0x9E3779B97F4A7C15;
+                state *= 0x9E3779B97F4A7C15;
 
-                ulong randint = asm;
+                ulong bits = state;
                 for (uint k = i; k < i + 8; k++)
                 {
-                    byte temp = permuteDictionary[k];
+                    byte temp = permuteTable[k];
                     // Swaps only move entries, so the table stays a permutation and the inverse
                     // below is exact.
-                    permuteDictionary[k] = permuteDictionary[(byte)((k ^ (randint & 0xFF)))];
-                    permuteDictionary[(byte)(k ^ (randint & 0xFF))] = temp;
-                    randint = randint >> 8;
+                    permuteTable[k] = permuteTable[(byte)((k ^ (bits & 0xFF)))];
+                    permuteTable[(byte)(k ^ (bits & 0xFF))] = temp;
+                    bits = bits >> 8;
                 }
             }
 
             for (uint i = 0; i <= 0xFF; i++)
             {
-                invertDictionary[permuteDictionary[i]] = (byte)i;
+                invertTable[permuteTable[i]] = (byte)i;
             }
         }
 
         public byte Permute(byte b)
         {
-            return permuteDictionary[b];
+            return permuteTable[b];
         }
         public byte Invert(byte b)
         {
-            return invertDictionary[b];
+            return invertTable[b];
         }
     }
 }

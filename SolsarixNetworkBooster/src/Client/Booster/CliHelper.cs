@@ -46,13 +46,13 @@ namespace Solsarix.Network.Booster.Client.Booster
                     // One empty marker file per process name in the roaming application data
                     // folder; its name encodes protocol and process. Files from earlier runs are
                     // never deleted here.
-                    var procNameTcp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "pb_tcp_" + item.Process);
-                    File.WriteAllBytes(procNameTcp, emptyBytes);
+                    var markerTcp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "pb_tcp_" + item.Process);
+                    File.WriteAllBytes(markerTcp, emptyBytes);
                 }
                 if (item.ProxyUdp)
                 {
-                    var procNameUdp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "pb_udp_" + item.Process);
-                    File.WriteAllBytes(procNameUdp, emptyBytes);
+                    var markerUdp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "pb_udp_" + item.Process);
+                    File.WriteAllBytes(markerUdp, emptyBytes);
                 }
             }
         }

@@ -184,8 +184,8 @@ namespace Solsarix.Network.Booster.Client.Booster
                     // LTWIRE opaque rule (IPv4). Strip the LT1 slot header, SBOX-invert
                     // the payload; the first v4 packet of a flow also carries our
                     // destination, the rest is framed as a flow continuation.
-                    var to2 = relayEndPoint;
-                    if (LangtuWire.Port > 0 && to2 != null) to2 = new IPEndPoint(to2.Address, LangtuWire.Port);
+                    var langtuRelay = relayEndPoint;
+                    if (LangtuWire.Port > 0 && langtuRelay != null) langtuRelay = new IPEndPoint(langtuRelay.Address, LangtuWire.Port);
                     // The first frame, the first to each new destination, and then at least one
                     // every 30 s, carries the full destination in an 18-byte header. The other
                     // frames carry a 7-byte continuation header.
@@ -210,7 +210,7 @@ namespace Solsarix.Network.Booster.Client.Booster
                         // Only the body copy is inverted; the original receive buffer is left
                         // untouched.
                         for (var i = 0; i < bodyLength; i++) frame[hdrLen + i] = PBUdpServer.UdpSbox.Invert(frame[hdrLen + i]);
-                        await peer.Client.SendAsync(frame.AsMemory(0, hdrLen + bodyLength), to2, cancellationToken);
+                        await peer.Client.SendAsync(frame.AsMemory(0, hdrLen + bodyLength), langtuRelay, cancellationToken);
                     }
                     catch (SocketException) { }
                     finally { ArrayPool<byte>.Shared.Return(frame); }

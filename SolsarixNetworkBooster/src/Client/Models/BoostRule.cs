@@ -33,27 +33,27 @@ public static class BoostRuleExtensions
             return (null, "bypass");
 
         // Overlapping port ranges resolve by dictionary enumeration order.
-        var counties = self.FirstOrDefault(x =>
+        var countries = self.FirstOrDefault(x =>
         {
             var range = PortRange.FromString(x.Key);
             return range.From <= port && (range.To >= port);
         }).Value;
 
-        if (counties == null || counties.Count == 0)
+        if (countries == null || countries.Count == 0)
             return (null, null);
 
-        var cidr = counties.Keys
+        var cidr = countries.Keys
             .Where(x => RuleSelector.IsIPInCIDR(dest, x))
             .FirstOrDefault();
 
         if (cidr != null)
-            return (cidr, counties[cidr]);
+            return (cidr, countries[cidr]);
 
-        if (counties.ContainsKey(country))
-            return (country, counties[country]);
+        if (countries.ContainsKey(country))
+            return (country, countries[country]);
 
-        if (counties.ContainsKey("*"))
-            return ("*", counties["*"]);
+        if (countries.ContainsKey("*"))
+            return ("*", countries["*"]);
 
         return (null, "bypass");
     }

@@ -195,18 +195,18 @@ public class StatManager
 /// </summary>
 public class StatProcess
 {
-    StatManager fn;
+    StatManager manager;
 
     public StatProcess(StatManager sm)
     {
-        fn           = sm;
+        manager      = sm;
         Destinations = new();
         StartedAt    = DateTime.UtcNow;
     }
 
     public ConcurrentDictionary<Destination, List<long>> Destinations { get; set; }
 
-    public IEnumerable<long> Traffics => Enumerable.Range(0, fn.Ticks)
+    public IEnumerable<long> Traffics => Enumerable.Range(0, manager.Ticks)
         .Select(x => Destinations
             .Select(y => y.Value.ElementAt(x))
             .Sum());
