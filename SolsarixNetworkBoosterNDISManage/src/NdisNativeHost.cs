@@ -268,7 +268,7 @@ public class NdisNativeHost : IDisposable
             if (_disposed || _writer == null) return;
             // The length prefix counts the 5-byte header too. For example, an 8-byte SetToken
             // payload is sent as length 13.
-            var len = 5 + payload.Length;
+            var len = HeaderSize + payload.Length;
             Log($"SendCommand: type=0x{(byte)type:X2} payloadLen={payload.Length} totalLen={len}");
             try
             {
@@ -327,22 +327,22 @@ public class NdisNativeHost : IDisposable
             {
                 // Each frame is a 4-byte little-endian total length, which counts the header, then
                 // a 1-byte event type. A short read means the pipe closed.
-                var lenBuf = _reader.ReadBytes(5);
-                if (lenBuf.Length < 5) break;
+                var lenBuf = _reader.ReadBytes(HeaderSize);
+                if (lenBuf.Length < HeaderSize) break;
 
                 var totalLen = BinaryPrimitives.ReadUInt32LittleEndian(lenBuf.AsSpan(0, 4));
                 var evtType = (EventType)lenBuf[4];
 
-                // Rejecting frames above 131072 bytes (the same value as MaxMessageSize) keeps a
-                // corrupt length from making the loop allocate or wait on a huge read; any bad
-                // header ends the loop, because the stream can't be resynced.
-                if (totalLen < 5 || totalLen > 131072)
+                // Rejecting frames above MaxMessageSize keeps a corrupt length from making the loop
+                // allocate or wait on a huge read; any bad header ends the loop, because the stream
+                // can't be resynced.
+                if (totalLen < HeaderSize || totalLen > MaxMessageSize)
                 {
                     Log($"Invalid message length: {totalLen}");
                     break;
                 }
 
-                var payloadLen = (int)totalLen - 5;
+                var payloadLen = (int)totalLen - HeaderSize;
                 var payload = Array.Empty<byte>();
                 if (payloadLen > 0)
                 {

@@ -225,7 +225,7 @@ public sealed class WfpNativeHostClient : IDisposable
         try
         {
             BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(0, 8), id);
-            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, 28)).CopyTo(payload.AsSpan(8, 28));
+            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, NativeHostProtocol.MaxAddressLength)).CopyTo(payload.AsSpan(8, NativeHostProtocol.MaxAddressLength));
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(36, 4), (uint)data.Length);
             data.CopyTo(payload.AsSpan(40));
             SendCommand(NativeHostProtocol.CommandType.UdpPostSend, payload.AsSpan(0, 40 + data.Length));
@@ -244,7 +244,7 @@ public sealed class WfpNativeHostClient : IDisposable
         {
             var span = payload.AsSpan();
             BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(0, 8), id);
-            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, 28)).CopyTo(span.Slice(8, 28));
+            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, NativeHostProtocol.MaxAddressLength)).CopyTo(span.Slice(8, NativeHostProtocol.MaxAddressLength));
             var offset = 36;
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(offset, 4), (uint)options.Length);
             offset += 4;
@@ -286,7 +286,7 @@ public sealed class WfpNativeHostClient : IDisposable
             if (_disposed || _writer == null)
                 return;
 
-            var length = 5 + payload.Length;
+            var length = NativeHostProtocol.HeaderSize + payload.Length;
             _writer.Write((uint)length);
             _writer.Write((byte)type);
             if (payload.Length > 0)
@@ -310,27 +310,27 @@ public sealed class WfpNativeHostClient : IDisposable
 
     private void ReadLoop(CancellationToken ct)
     {
-        var lenBuf = new byte[5];
-        var payloadBuf = new byte[131072];
+        var lenBuf = new byte[NativeHostProtocol.HeaderSize];
+        var payloadBuf = new byte[NativeHostProtocol.MaxMessageSize];
 
         try
         {
             while (!ct.IsCancellationRequested && _reader != null)
             {
-                var read = ReadFull(lenBuf, 5);
-                if (read < 5)
+                var read = ReadFull(lenBuf, NativeHostProtocol.HeaderSize);
+                if (read < NativeHostProtocol.HeaderSize)
                     break;
 
                 var length = BinaryPrimitives.ReadUInt32LittleEndian(lenBuf.AsSpan(0, 4));
                 var type = (NativeHostProtocol.EventType)lenBuf[4];
 
-                if (length < 5 || length > 131072)
+                if (length < NativeHostProtocol.HeaderSize || length > NativeHostProtocol.MaxMessageSize)
                 {
                     _eventHandler?.OnError($"Invalid message length: {length}");
                     break;
                 }
 
-                var payloadLen = (int)length - 5;
+                var payloadLen = (int)length - NativeHostProtocol.HeaderSize;
                 if (payloadLen > 0)
                 {
                     read = ReadFull(payloadBuf, payloadLen);

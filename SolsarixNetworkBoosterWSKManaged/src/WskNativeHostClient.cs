@@ -227,7 +227,7 @@ public sealed class WskNativeHostClient : IDisposable
             BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(0, 8), id);
             // Addresses longer than 28 bytes are cut to 28; shorter ones fill only the start of
             // the slot.
-            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, 28)).CopyTo(span.Slice(8, 28));
+            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, WskNativeHostProtocol.MaxAddressLength)).CopyTo(span.Slice(8, WskNativeHostProtocol.MaxAddressLength));
             int pos = 36;
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(pos, 4), (uint)data.Length);
             pos += 4;
@@ -253,7 +253,7 @@ public sealed class WskNativeHostClient : IDisposable
         {
             var span = payload.AsSpan();
             BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(0, 8), id);
-            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, 28)).CopyTo(span.Slice(8, 28));
+            remoteAddress.Slice(0, Math.Min(remoteAddress.Length, WskNativeHostProtocol.MaxAddressLength)).CopyTo(span.Slice(8, WskNativeHostProtocol.MaxAddressLength));
             int pos = 36;
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(pos, 4), (uint)data.Length);
             pos += 4;
@@ -306,7 +306,7 @@ public sealed class WskNativeHostClient : IDisposable
         lock (_writeLock)
         {
             if (_disposed || _writer == null) return;
-            var length = 5 + payload.Length;
+            var length = WskNativeHostProtocol.HeaderSize + payload.Length;
             _writer.Write((uint)length);
             _writer.Write((byte)type);
             if (payload.Length > 0)
@@ -322,11 +322,11 @@ public sealed class WskNativeHostClient : IDisposable
     /// </summary>
     private void ReadLoop(CancellationToken ct)
     {
-        var header = new byte[5];
+        var header = new byte[WskNativeHostProtocol.HeaderSize];
         // Sized to MaxMessageSize (128 * 1024 = 131072), so the largest allowed payload of 131067
         // bytes always fits. This buffer is reused for every frame, so the spans passed to
         // handlers are only valid until the handler returns and must be copied if kept.
-        var buffer = new byte[131072];
+        var buffer = new byte[WskNativeHostProtocol.MaxMessageSize];
 
         try
         {
@@ -334,21 +334,21 @@ public sealed class WskNativeHostClient : IDisposable
             {
                 // With throwOnEndOfStream false, a closed pipe shows up as a count below 5 instead
                 // of an exception, and the loop ends quietly.
-                var bytesRead = _reader.BaseStream.ReadAtLeast(header, 5, throwOnEndOfStream: false);
-                if (bytesRead < 5) break;
+                var bytesRead = _reader.BaseStream.ReadAtLeast(header, WskNativeHostProtocol.HeaderSize, throwOnEndOfStream: false);
+                if (bytesRead < WskNativeHostProtocol.HeaderSize) break;
 
                 var length = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(0, 4));
                 var type = (WskNativeHostProtocol.EventType)header[4];
 
                 // The length includes the header, so anything under 5 cannot be a frame, and
                 // anything over the maximum would overrun the buffer.
-                if (length < 5 || length > WskNativeHostProtocol.MaxMessageSize)
+                if (length < WskNativeHostProtocol.HeaderSize || length > WskNativeHostProtocol.MaxMessageSize)
                 {
                     _eventHandler?.OnError($"Invalid message length: {length}");
                     break;
                 }
 
-                var payloadLen = (int)length - 5;
+                var payloadLen = (int)length - WskNativeHostProtocol.HeaderSize;
                 if (payloadLen > 0)
                 {
                     bytesRead = _reader.BaseStream.ReadAtLeast(buffer.AsSpan(0, payloadLen), payloadLen, throwOnEndOfStream: false);

@@ -43,7 +43,7 @@ public class PBUdpPeer : RelayInfo, IDisposable
 
     public async ValueTask StartForwardAsync()
     {
-        using var mo = MemoryPool<byte>.Shared.Rent(65536);
+        using var mo = MemoryPool<byte>.Shared.Rent(PomeUdpClient.MaxUDPSize);
         while (true)
         {
             ReceiveResult r;

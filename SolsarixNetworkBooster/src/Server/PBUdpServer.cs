@@ -97,13 +97,12 @@ namespace Solsarix.Network.Booster.Server
             {
                 try
                 {
-                    // 65536 bytes holds any UDP datagram, so receives never truncate.
-                    var mo = MemoryPool<byte>.Shared.Rent(65536);
+                    // MaxUDPSize holds any UDP datagram, so receives never truncate.
+                    var mo = MemoryPool<byte>.Shared.Rent(PomeUdpClient.MaxUDPSize);
                     ReceiveResult result;
                     try
                     {
-                        var asyncResult = server.ReceiveAsync(mo.Memory, cancellationToken);
-                        result = await asyncResult;
+                        result = await server.ReceiveAsync(mo.Memory, cancellationToken);
                     }
                     catch (ObjectDisposedException)
                     {

@@ -73,7 +73,7 @@ public struct UdpInterceptorResult : IDisposable
     /// <summary>
     /// The header is 26 bytes for IPv6 and 14 for IPv4; a 100-byte IPv4 body spans bytes 14 to 113.
     /// </summary>
-    public int HeaderLength => IsIPv6 ? 26 : 14;
+    public int HeaderLength => BinarySerializer.GetProxyRequestHeaderLength(IsIPv6);
 
     int portKey;
     public int PortKey { readonly get => portKey; set => portKey = value; }
