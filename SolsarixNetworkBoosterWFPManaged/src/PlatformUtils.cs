@@ -47,17 +47,15 @@ public static class PlatformUtils
         // Second, try to use WOW64 API to get actual system architecture
         try
         {
-            IntPtr hProcess = GetCurrentProcess();
-            if (IsWow64Process2(hProcess, out ushort processMachine, out ushort nativeMachine))
+            if (IsWow64Process2(GetCurrentProcess(), out _, out ushort nativeMachine))
             {
-                Architecture architecture = nativeMachine switch
+                return nativeMachine switch
                 {
                     0x8664 => Architecture.x64,   // IMAGE_FILE_MACHINE_AMD64
                     0x014C => Architecture.x86,   // IMAGE_FILE_MACHINE_I386
                     0xAA64 => Architecture.ARM64, // IMAGE_FILE_MACHINE_ARM64
                     _ => Architecture.Unknown
                 };
-                return architecture;
             }
         }
         catch

@@ -18,7 +18,7 @@ namespace Solsarix.Network.Booster.WSK.Managed
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetModuleHandle(string moduleName);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll")]
         private static extern bool IsWow64Process2(
             nint hProcess,
             out ushort pProcessMachine,

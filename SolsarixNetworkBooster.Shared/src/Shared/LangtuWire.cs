@@ -28,7 +28,7 @@ public static class LangtuWire
         BinaryPrimitives.WriteUInt32BigEndian(dst[4..], token);
         // Assumes dest is IPv4; the port at offset 12 is written regardless of how many bytes were
         // written here. Total is 2+1+1+4+4+2+4 = 18.
-        _ = dest.TryWriteBytes(dst[8..], out int written); // 4
+        _ = dest.TryWriteBytes(dst[8..], out _); // 4
         BinaryPrimitives.WriteUInt16BigEndian(dst[12..], port);
         BinaryPrimitives.WriteUInt32BigEndian(dst[14..], session);
         return 18;
@@ -43,7 +43,7 @@ public static class LangtuWire
         BinaryPrimitives.WriteUInt32BigEndian(dst[4..], token);
         // IPv6 layout: the address takes bytes 8 to 23, the port 24 to 25 and the session 26 to
         // 29, which gives 30 bytes.
-        _ = dest.TryWriteBytes(dst[8..], out int written); // 16
+        _ = dest.TryWriteBytes(dst[8..], out _); // 16
         BinaryPrimitives.WriteUInt16BigEndian(dst[24..], port);
         BinaryPrimitives.WriteUInt32BigEndian(dst[26..], session);
         return 30;

@@ -207,7 +207,7 @@ namespace Solsarix.Network.Booster.Client
                 args.Response = webView21.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "NotFound", "");
                 return;
             }
-            lock (_zipLock) // ← 加锁
+            lock (_zipLock)
             using (var stream = e.Open())
             {
                 if (!contentTypeProvider.TryGetContentType(Path.GetFileName(u), out string? contentType))

@@ -69,10 +69,10 @@ namespace Solsarix.Network.Booster.Client
                 Environment.ExitCode = UninstallPackagedDrivers();
                 return;
             }
-            Solsarix.Network.Booster.Shared.LangtuWire.Configure(LaunchSettings.Wire, LaunchSettings.LangtuPort);
+            LangtuWire.Configure(LaunchSettings.Wire, LaunchSettings.LangtuPort);
             Services = BuildServices().BuildServiceProvider();
             ClientSettingsStore.Load();
-            Solsarix.Network.Booster.Client.Booster.TransferMode.Apply(ClientSettingsStore.Current.Transfer);
+            TransferMode.Apply(ClientSettingsStore.Current.Transfer);
             if (args.Contains("--debug"))
             {
                 Debug = true;

@@ -31,7 +31,7 @@ namespace Solsarix.Network.Booster.Server
                     byte temp = permuteTable[k];
                     // Swaps only move entries, so the table stays a permutation and the inverse
                     // below is exact.
-                    permuteTable[k] = permuteTable[(byte)((k ^ (bits & 0xFF)))];
+                    permuteTable[k] = permuteTable[(byte)(k ^ (bits & 0xFF))];
                     permuteTable[(byte)(k ^ (bits & 0xFF))] = temp;
                     bits = bits >> 8;
                 }

@@ -21,6 +21,6 @@ public static class IPAddressExtensions
             return new UInt128(BitConverter.ToUInt64(bytes.Skip(8).Take(8).ToArray()), BitConverter.ToUInt64(bytes.Take(8).ToArray()));
         }
 
-        throw new NotSupportedException($"{self.AddressFamily.ToString()} is not supported");
+        throw new NotSupportedException($"{self.AddressFamily} is not supported");
     }
 }

@@ -147,7 +147,6 @@ public class StatManager
             if (cancellationToken.IsCancellationRequested)
                 break;
 
-            // DO CAPTURE HERE
             Capture();
             // Cancelling through Stop makes this delay throw, so Start ends with
             // TaskCanceledException rather than through the break.
