@@ -226,7 +226,7 @@ namespace Solsarix.Network.Booster.Client
         FileStream? fs;
         ZipArchive? zip;
 
-        private async void Form1_Load(object sender, EventArgs e)
+        private async void Main_Load(object sender, EventArgs e)
         {
             InteropObject = new Interop(this, webView21);
 
@@ -345,7 +345,7 @@ namespace Solsarix.Network.Booster.Client
             Region = null;
         }
 
-        private void Form1_FormClosed(object sender, FormClosedEventArgs e)
+        private void Main_FormClosed(object sender, FormClosedEventArgs e)
         {
             Hide();
             sw?.Dispose();
@@ -357,7 +357,7 @@ namespace Solsarix.Network.Booster.Client
         internal bool forceExit = false;
         internal bool exitConfirmed = false;
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void Main_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (!forceExit && e.CloseReason == CloseReason.UserClosing)
             {
@@ -440,9 +440,9 @@ namespace Solsarix.Network.Booster.Client
             MinimumSize = new Size(624, 382);
             Name = "Main";
             Text = "浪徒网游加速器";
-            FormClosing += Form1_FormClosing;
-            FormClosed += Form1_FormClosed;
-            Load += Form1_Load;
+            FormClosing += Main_FormClosing;
+            FormClosed += Main_FormClosed;
+            Load += Main_Load;
             ((System.ComponentModel.ISupportInitialize)webView21).EndInit();
             ResumeLayout(false);
         }

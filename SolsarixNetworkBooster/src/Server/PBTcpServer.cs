@@ -258,8 +258,6 @@ public class PBTcpServer : IDisposable
 
             Sbox? sbox = bypass ? null : new Sbox(authenticator.GetToken(rule.RelayChannel));
 
-            var pStream = peer.GetStream();
-
             var size = isIPv6 ? ProxyRequestHeaderIPv6.GetLength() : ProxyRequestHeaderIPv4.GetLength();
 
             ri = new RelayInfo()
