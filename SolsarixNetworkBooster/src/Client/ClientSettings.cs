@@ -12,6 +12,6 @@ namespace Solsarix.Network.Booster.Client
         /// <summary>
         /// "fast" is the default, so files saved before this field existed keep the old behaviour.
         /// </summary>
-        public string Transfer { get; set; } = "fast"; // 传输模式 fast=原有默认 best/safe=用户选择的优化档
+        public string Transfer { get; set; } = "fast"; // 传输模式 fast=原有默认 stable/lossless=用户选择的优化档
     }
 }
